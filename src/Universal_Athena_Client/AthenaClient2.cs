@@ -1,0 +1,121 @@
+using System;
+using Windows.Storage;
+
+namespace DorteRa.UniversalAthenaClient
+{
+    internal sealed partial class AthenaClient2
+    {
+        private String mName = "";
+        private String mSerialNumber = "";
+        private String mAddress = "";
+        private int mPort;
+        private bool mAutoStart;
+        private bool mSystemResource = false;
+        private ApplicationDataContainer mLocalSettings = ApplicationData.Current.LocalSettings;
+        public event StatusEventHandler StatusUpdate;
+        public event StatusEventHandler ConnectionUpdate;
+        public event StatusEventHandler AthenaUpdate;
+        public event StatusEventHandler DebugUpdate;
+        public event StatusEventHandler TraceUpdate;
+        private ActionManager2 mActionManager;
+
+        public String Address
+        {
+            get { return mAddress; }
+            set { mAddress = value; }
+        }
+
+        public int Port
+        {
+            get { return mPort; }
+            set { mPort = value; }
+        }
+
+        public String Name
+        {
+            get { return mName; }
+            set { mName = value; }
+        }
+
+        public bool IsResource
+        {
+            get { return mSystemResource; }
+            set { mSystemResource = value; }
+        }
+
+        public bool AutoStart
+        {
+            get { return mAutoStart; }
+            set { mAutoStart = value; }
+        }
+
+        public String SerialNumber
+        {
+            get { return mSerialNumber; }
+            set { mSerialNumber = value; }
+        }
+
+        public AthenaClient2()
+        { }
+
+        private void ActionManager_Trace(string Message)
+        {
+            PostTraceStatus(Message);
+        }
+
+        private void ActionManager_Debug(string Message)
+        {
+            PostTraceStatus(Message);
+        }
+
+        private void ActionManager_ConnectionStatus(string Message)
+        {
+            PostConnectionStatus(Message);
+        }
+
+        private void ActionManager_Status(string Message)
+        {
+            PostStatus(Message);
+        }
+
+        private void PostTraceStatus(String Message)
+        {
+            if (TraceUpdate != null)
+            {
+                TraceUpdate(this, Message);
+            }
+        }
+
+        private void PostDebugStatus(String Message)
+        {
+            if (DebugUpdate != null)
+            {
+                DebugUpdate(this, Message);
+            }
+        }
+
+        private void PostConnectionStatus(String Message)
+        {
+            if (ConnectionUpdate != null)
+            {
+                ConnectionUpdate(this, Message);
+            }
+        }
+
+        private void PostAthenaStatus(String Message)
+        {
+            if (AthenaUpdate != null)
+            {
+                AthenaUpdate(this, Message);
+            }
+        }
+
+        private void PostStatus(String Message)
+        {
+            if (StatusUpdate != null)
+            {
+                StatusUpdate(this, Message);
+            }
+        }
+    }
+}

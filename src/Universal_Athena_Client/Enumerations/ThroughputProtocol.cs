@@ -1,0 +1,9 @@
+namespace DorteRa.UniversalAthenaClient
+{
+
+    enum ThroughputProtocol
+    {
+        UDP = 0,
+        TCP = 1
+    }
+}

@@ -1,0 +1,16 @@
+namespace DorteRa.UniversalAthenaClient
+{
+    public sealed class KeyGenerator
+    {
+        private static int mLastKey = 0;
+
+        public static int NewKey()
+        {
+            if (mLastKey >= 32767)
+            {
+                mLastKey = 1;
+            }
+            return mLastKey++;
+        }
+    }
+}

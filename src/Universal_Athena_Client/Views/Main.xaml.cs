@@ -1,0 +1,6 @@
+namespace DorteRa.UniversalAthenaClient.Views
+{
+    public sealed partial class Main
+    {
+    }
+}
