@@ -348,7 +348,58 @@ namespace DorteRa.UniversalAthenaClient
             SendNAck(Key, AthenaCmdType.Error);
         }
 
-       
+
+        private void ProcessThroughputTest(byte[] Content, int Key)
+        {
+            try
+            {
+                PostTrace("ActionManager.ProcessThroughputTest()");
+                if (mTestInProgress)
+                {
+                    SendNAck(Key, AthenaCmdType.TestInProgress);
+                    return;
+                }
+                ByteArrayParser Parser = new ByteArrayParser(Content);
+                ThroughputTest Test = new ThroughputTest();
+                Test.ActivityID = Parser.ReadInt16();
+                Test.PortDL = Parser.ReadUInt16();
+                Test.PortUL = Parser.ReadUInt16();
+                Test.Protocol = (ThroughputProtocol)Parser.ReadInt16();
+                Test.Direction = (ThroughputDirection)Parser.ReadInt16();
+                Test.Duration = Parser.ReadInt16();
+                Test.DownlinkTrafficMode = (ThroughputRate)Parser.ReadInt16();
+                Test.UplinkTrafficMode = (ThroughputRate)Parser.ReadInt16();
+                Test.DownlinkBurstDuration = (BurstDuration)Parser.ReadInt16();
+                Test.UplinkBurstDuration = (BurstDuration)Parser.ReadInt16();
+                Test.DownlinkTrafficToPauseRatio = (TrafficToPauseRatio)Parser.ReadInt16();
+                Test.UplinkTrafficToPauseRatio = (TrafficToPauseRatio)Parser.ReadInt16();
+                Test.DownlinkInterval = Parser.ReadInt16();
+                Test.UplinkInterval = Parser.ReadInt16();
+                Test.DownlinkPacketSize = Parser.ReadInt16();
+                Test.UplinkPacketSize = Parser.ReadInt16();
+                Test.HostName = mHostName;
+                Test.Trace += Test_Trace;
+                Test.Debug += Test_Debug;
+                Test.Status += Test_Status;
+                Test.Complete += Test_Complete;
+
+                mTestInProgress = true;
+                if (Test.Start())
+                {
+                    SendAck(Key);
+                }
+                else
+                {
+                    mTestInProgress = false;
+                    SendNAck(Key, AthenaCmdType.TestFailedToStart);
+                }
+            }
+            catch (Exception Ex)
+            {
+                PostDebug("ActionManager.ProcessThroughputTest() Exception: " + Ex.Message);
+            }
+        }
+
         private void Test_Trace(string Message)
         {
             PostTrace(Message);

@@ -8,6 +8,8 @@ namespace DorteRa.UniversalAthenaClient
 {
     internal sealed partial class AthenaClient
     {
+        public delegate void StatusEventHandler(Object sender, String Message);
+
         public event StatusEventHandler StatusUpdate;
         public event StatusEventHandler ConnectionUpdate;
         public event StatusEventHandler AthenaUpdate;

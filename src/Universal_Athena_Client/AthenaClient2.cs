@@ -1,10 +1,13 @@
 using System;
+using Windows.Networking;
 using Windows.Storage;
 
 namespace DorteRa.UniversalAthenaClient
 {
     internal sealed partial class AthenaClient2
     {
+        public delegate void StatusEventHandler(Object sender, String Message);
+
         private String mName = "";
         private String mSerialNumber = "";
         private String mAddress = "";
@@ -57,6 +60,46 @@ namespace DorteRa.UniversalAthenaClient
 
         public AthenaClient2()
         { }
+
+        public void Start()
+        {
+            try
+            {
+                PostTraceStatus("AthenaClient2.Start()");
+                mActionManager = new ActionManager2();
+                mActionManager.Trace += ActionManager_Trace;
+                mActionManager.Debug += ActionManager_Debug;
+                mActionManager.ConnectionStatus += ActionManager_ConnectionStatus;
+                mActionManager.Status += ActionManager_Status;
+                mActionManager.HostName = new HostName(mAddress);
+                mActionManager.Port = mPort;
+                mActionManager.DeviceName = mName;
+                mActionManager.SerialNumber = mSerialNumber;
+                mActionManager.IsResource = mSystemResource;
+                mActionManager.Start();
+                PostAthenaStatus("Running");
+            }
+            catch (Exception ex)
+            {
+                PostDebugStatus("AthenaClient2.Start() Exception: " + ex.Message);
+                PostStatus("ERROR : " + ex.Message);
+            }
+        }
+
+        public void Stop()
+        {
+            try
+            {
+                PostTraceStatus("AthenaClient2.Stop()");
+                mActionManager.Stop();
+                PostAthenaStatus("Not Running");
+            }
+            catch (Exception ex)
+            {
+                PostDebugStatus("AthenaClient2.Stop() Exception: " + ex.Message);
+                PostStatus("ERROR : " + ex.Message);
+            }
+        }
 
         private void ActionManager_Trace(string Message)
         {

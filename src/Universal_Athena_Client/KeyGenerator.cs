@@ -2,7 +2,7 @@ namespace DorteRa.UniversalAthenaClient
 {
     public sealed class KeyGenerator
     {
-        private static int mLastKey = 0;
+        private static int mLastKey = 1;
 
         public static int NewKey()
         {

@@ -8,6 +8,8 @@ namespace DorteRa.UniversalAthenaClient
 {
     internal sealed partial class ThroughputTest
     {
+        public delegate void CompleteEventHandler();
+
         public event StatusEventHandler Status;
         public event StatusEventHandler Trace;
         public event StatusEventHandler Debug;
@@ -138,6 +140,62 @@ namespace DorteRa.UniversalAthenaClient
         private void DownlinkTest_Status(string Message)
         {
             PostStatus(Message);
+        }
+
+        private bool StartUdpTest()
+        {
+            try
+            {
+                PostTrace("ThroughputTest.StartUdpTest()");
+                mUplinkComplete = false;
+                mDownlinkComplete = false;
+
+                if (mDirection != ThroughputDirection.Downlink)
+                {
+                    UdpUplinkTest UplinkTest = new UdpUplinkTest();
+                    UplinkTest.Status += UplinkTest_Status;
+                    UplinkTest.Trace += LogTrace;
+                    UplinkTest.Debug += LogDebug;
+                    UplinkTest.Complete += Test_Complete;
+                    UplinkTest.ActivityID = mActivityId;
+                    UplinkTest.PortUL = mPortUL;
+                    UplinkTest.HostName = mHostName;
+                    UplinkTest.Direction = mDirection;
+                    UplinkTest.Duration = mDuration;
+                    UplinkTest.UplinkTrafficMode = mUplinkTrafficMode;
+                    UplinkTest.UplinkBurstDuration = mUplinkBurstDuration;
+                    UplinkTest.UplinkTrafficToPauseRatio = mUplinkTrafficToPauseRatio;
+                    UplinkTest.UplinkInterval = mUplinkInterval;
+                    UplinkTest.UplinkPacketSize = mUplinkPacketSize;
+                    UplinkTest.Start();
+                }
+
+                if (mDirection != ThroughputDirection.Uplink)
+                {
+                    UdpDownlinkTest DownlinkTest = new UdpDownlinkTest();
+                    DownlinkTest.Status += DownlinkTest_Status;
+                    DownlinkTest.Trace += LogTrace;
+                    DownlinkTest.Debug += LogDebug;
+                    DownlinkTest.Complete += Test_Complete;
+                    DownlinkTest.ActivityID = mActivityId;
+                    DownlinkTest.PortDL = mPortDL;
+                    DownlinkTest.HostName = mHostName;
+                    DownlinkTest.Protocol = mProtocol;
+                    DownlinkTest.Direction = mDirection;
+                    DownlinkTest.Duration = mDuration;
+                    DownlinkTest.DownlinkTrafficMode = mDownlinkTrafficMode;
+                    DownlinkTest.DownlinkBurstDuration = mDownlinkBurstDuration;
+                    DownlinkTest.DownlinkTrafficToPauseRatio = mDownlinkTrafficToPauseRatio;
+                    DownlinkTest.PacketSize = mDownlinkPacketSize;
+                    DownlinkTest.Start();
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                PostDebug("ThroughputTest.StartUdpTest() Exception: " + e.Message);
+                return false;
+            }
         }
 
         private bool StartTcpTest()

@@ -3,7 +3,7 @@ namespace DorteRa.UniversalAthenaClient
 
     enum ThroughputRate
     {
-        Fixed = 0,
+        FixedDataRate = 0,
         Maximum = 1,
         IPERF = 2,
         Burst = 3

@@ -17,13 +17,13 @@ namespace DorteRa.UniversalAthenaClient.Views
 {
     public sealed partial class Main 
     {
-        private static int MAX_NUMBER_DEBUG_FILES;
+        private static int MAX_NUMBER_DEBUG_FILES = 10;
         private static String mLogFilename = "";
         private static FileStream mFileStream = null;
         private static StreamWriter mStreamWriter = null;
-        private static int LOG_FILE_CHECK_INTERVAL;
+        private static int LOG_FILE_CHECK_INTERVAL = 100;
         private static int mLogFileSizeCheckInterval;
-        private static int MAX_FILE_SIZE;
+        private static int MAX_FILE_SIZE = 1048576;
 
         ApplicationDataContainer mLocalSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
         String mName;
@@ -45,6 +45,11 @@ namespace DorteRa.UniversalAthenaClient.Views
         {
             mAthenaClient.Stop();
             CloseDebug();
+        }
+
+        private void SettingsButton_Click(Object sender, RoutedEventArgs e)
+        {
+            Frame.Navigate(typeof(Settings));
         }
 
         private void DisplayBarcode()

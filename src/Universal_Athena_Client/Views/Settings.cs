@@ -101,6 +101,11 @@ namespace DorteRa.UniversalAthenaClient.Views
 
         #region Event Handlers
 
+        private void BackButton_Click(object sender, RoutedEventArgs e)
+        {
+            Frame.GoBack();
+        }
+
         private void AddressTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             mLocalSettings.Values["address"] = AddressTextBox.Text;

@@ -46,6 +46,7 @@ namespace DorteRa.UniversalAthenaClient
         bool mAcked;
         private bool mRunning;
         private Task mTask;
+        byte[] mBuffer = new byte[65536];
 
         public int ActivityID { set { mActivityId = value; } }
         public int PortDL { set { mPortDL = value; } }
@@ -60,6 +61,31 @@ namespace DorteRa.UniversalAthenaClient
         public UdpDownlinkTest()
         {
             PostTrace("UdpDownlinkTest()");
+        }
+
+        public void Start()
+        {
+            PostTrace("UdpDownlinkTest.Start()");
+            mRemoteEndPoint = new IPEndPoint(Dns.GetHostAddresses(mHostName.RawName)[0], mPortDL);
+            mTask = Task.Run(() => Test(), mTokenSource.Token);
+        }
+
+        void ClientSend(byte[] data)
+        {
+            mClient.SendTo(data, mRemoteEndPoint);
+        }
+
+        void ClientReceive()
+        {
+            try
+            {
+                if (mClient.Poll(100000, SelectMode.SelectRead))
+                    ProcessCommands(mBuffer[..mClient.Receive(mBuffer)]);
+            }
+            catch (SocketException e)
+            {
+                PostDebug("UdpDownlinkTest.ClientReceive() Exception: " + e.Message);
+            }
         }
 
         public void Abort()

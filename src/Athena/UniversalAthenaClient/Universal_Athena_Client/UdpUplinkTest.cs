@@ -61,6 +61,32 @@ namespace DorteRa.UniversalAthenaClient
             PostTrace("UdpUplinkTest2()");
         }
 
+        public void Start()
+        {
+            PostTrace("UdpUplinkTest2.Start()");
+            mRemoteEndPoint = new IPEndPoint(Dns.GetHostAddresses(mHostName.RawName)[0], mPortUL);
+            mTask = Task.Run(() => Test(), mTokenSource.Token);
+        }
+
+        void ClientSend(byte[] data)
+        {
+            mClient.SendTo(data, mRemoteEndPoint);
+        }
+
+        void ClientReceive()
+        {
+            try
+            {
+                byte[] data = new byte[1024];
+                if (mClient.Poll(100000, SelectMode.SelectRead))
+                    ProcessCommands(data[..mClient.Receive(data)]);
+            }
+            catch (SocketException e)
+            {
+                PostDebug("UdpUplinkTest2.ClientReceive() Exception: " + e.Message);
+            }
+        }
+
         public void Abort()
         {
             PostTrace("UdpUplinkTest2.Abort()");
@@ -412,7 +438,7 @@ namespace DorteRa.UniversalAthenaClient
                             mSentPacketCount++;
                         }
 
-                        while (l_timer.ElapsedMilliseconds <= delay) { }
+                        while (l_timer.ElapsedMilliseconds <= period + delay) { }
 
                         l_timer.Stop();
                     }

@@ -68,6 +68,41 @@ namespace DorteRa.UniversalAthenaClient
             PostTrace("ActionManager2()");
         }
 
+        public void Start()
+        {
+            PostTrace("ActionManager2.Start()");
+            IPAddress Address = Dns.GetHostAddresses(mHostName.RawName).OrderBy(a => a.AddressFamily != AddressFamily.InterNetwork).First();
+            mRemoteEndPoint = new IPEndPoint(Address, mPort);
+            mLocalEndPoint = GetLocalIPEndPoint(0, mClient.AddressFamily);
+            mClient.Bind(mLocalEndPoint);
+            mShutDownReceiveTask = false;
+            mShutDownConnectTask = false;
+            mReceiveTask = Task.Run(() => ReceiveProcessTask());
+            mConnectTask = Task.Run(() => ConnectProcessTask());
+        }
+
+        private void ClientSend(byte[] Data)
+        {
+            mClient.SendTo(Data, mRemoteEndPoint);
+        }
+
+        private void ClientReceive()
+        {
+            try
+            {
+                if (mClient.Poll(400000, SelectMode.SelectRead))
+                {
+                    EndPoint Sender = mLocalEndPoint;
+                    int Count = mClient.ReceiveFrom(buffer, ref Sender);
+                    ProcessCommands(buffer[..Count]);
+                }
+            }
+            catch (SocketException Ex)
+            {
+                PostTrace("ActionManager2.ClientReceive() - EXCEPTION: " + Ex.Message);
+            }
+        }
+
         public bool Stop()
         {
             try
@@ -339,6 +374,57 @@ namespace DorteRa.UniversalAthenaClient
             catch (System.Exception Ex)
             {
                 PostDebug("ActionManager2.ProcessUnsupportedCommand() Exception: " + Ex.Message);
+            }
+        }
+
+        private void ProcessThroughputTest(byte[] Content, int Key)
+        {
+            try
+            {
+                PostTrace("ActionManager2.ProcessThroughputTest()");
+                if (mTestInProgress)
+                {
+                    SendNAck(Key, AthenaCmdType.TestInProgress);
+                    return;
+                }
+                ByteArrayParser Parser = new ByteArrayParser(Content);
+                ThroughputTest Test = new ThroughputTest();
+                Test.ActivityID = Parser.ReadInt16();
+                Test.PortDL = Parser.ReadUInt16();
+                Test.PortUL = Parser.ReadUInt16();
+                Test.Protocol = (ThroughputProtocol)Parser.ReadInt16();
+                Test.Direction = (ThroughputDirection)Parser.ReadInt16();
+                Test.Duration = Parser.ReadInt16();
+                Test.DownlinkTrafficMode = (ThroughputRate)Parser.ReadInt16();
+                Test.UplinkTrafficMode = (ThroughputRate)Parser.ReadInt16();
+                Test.DownlinkBurstDuration = (BurstDuration)Parser.ReadInt16();
+                Test.UplinkBurstDuration = (BurstDuration)Parser.ReadInt16();
+                Test.DownlinkTrafficToPauseRatio = (TrafficToPauseRatio)Parser.ReadInt16();
+                Test.UplinkTrafficToPauseRatio = (TrafficToPauseRatio)Parser.ReadInt16();
+                Test.DownlinkInterval = Parser.ReadInt16();
+                Test.UplinkInterval = Parser.ReadInt16();
+                Test.DownlinkPacketSize = Parser.ReadInt16();
+                Test.UplinkPacketSize = Parser.ReadInt16();
+                Test.HostName = mHostName;
+                Test.Trace += Test_Trace;
+                Test.Debug += Test_Debug;
+                Test.Status += Test_Status;
+                Test.Complete += Test_Complete;
+
+                mTestInProgress = true;
+                if (Test.Start())
+                {
+                    SendAck(Key);
+                }
+                else
+                {
+                    mTestInProgress = false;
+                    SendNAck(Key, AthenaCmdType.TestFailedToStart);
+                }
+            }
+            catch (System.Exception Ex)
+            {
+                PostDebug("ActionManager2.ProcessThroughputTest() Exception: " + Ex.Message);
             }
         }
 

@@ -1,0 +1,96 @@
+using Xunit;
+
+namespace DorteRa.UniversalAthenaClient.Tests
+{
+    public sealed class ThroughputServerFixture : IDisposable
+    {
+        internal readonly StandInServer Server = new StandInServer(12205);
+        internal readonly Client Client;
+
+        public ThroughputServerFixture()
+        {
+            Client = new Client(12205);
+            TestSupport.WaitFor(() => Client.Connection.Contains("Connected"), "Connected");
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            Server.Dispose();
+        }
+    }
+
+    public class ThroughputTests : IClassFixture<ThroughputServerFixture>
+    {
+        readonly StandInServer mServer;
+        readonly Client mClient;
+
+        public ThroughputTests(ThroughputServerFixture fixture)
+        {
+            mServer = fixture.Server;
+            mClient = fixture.Client;
+        }
+
+        (long Sent, long Received) Run(string command, string finished, string complete)
+        {
+            mClient.Status.Clear();
+            mServer.Send(command);
+            mServer.WaitFor(@"answer to ThroughputTest key \d+: Ack");
+            var counts = mServer.WaitFor(complete, 20);
+            mClient.WaitForStatus(finished, 20);
+            return (long.Parse(counts.Groups["sent"].Value), long.Parse(counts.Groups["received"].Value));
+        }
+
+        [Fact]
+        public void UplinkSendsTrafficTheServerCounts()
+        {
+            var (sent, received) = Run("test uplink maximum 1", "UDP Uplink Test Finished",
+                @"uplink test \d+ complete: client sent (?<sent>\d+), server received (?<received>\d+)");
+            Assert.InRange(received, 1, sent);
+        }
+
+        [Fact]
+        public void DownlinkCountsTheServersTraffic()
+        {
+            var (sent, received) = Run("test downlink fixed 1 1024 5", "UDP Downlink Test Finished",
+                @"downlink test \d+ complete: server sent (?<sent>\d+), client received (?<received>\d+)");
+            Assert.InRange(received, 1, sent);
+        }
+
+        [Fact]
+        public void BiDirectionalFinishesOnceBothAreDone()
+        {
+            Run("test bidirectional maximum 1", "UDP Bi-Directional Test Finished",
+                @"downlink test \d+ complete: server sent (?<sent>\d+), client received (?<received>\d+)");
+            mServer.WaitFor(@"uplink test \d+ complete: client sent [1-9]\d*");
+            Assert.DoesNotContain("UDP Uplink Test Finished", mClient.Status);
+            Assert.DoesNotContain("UDP Downlink Test Finished", mClient.Status);
+        }
+
+        [Fact]
+        public void BurstPausesForBurstTimesRatio()
+        {
+            Run("test uplink burst 1 1024 10 100 1", "UDP Uplink Test Finished",
+                @"uplink test \d+ complete: client sent (?<sent>\d+), server received (?<received>\d+)");
+            var share = int.Parse(mServer.WaitFor(@"traffic (\d+)% of").Groups[1].Value);
+            Assert.InRange(share, 30, 70);
+        }
+
+        [Fact]
+        public void BusyAndTcpTestsAreRefused()
+        {
+            mServer.Send("test tcp maximum 1");
+            mServer.WaitFor(@"answer to ThroughputTest key \d+: NAck TestFailedToStart");
+
+            mClient.Status.Clear();
+            mServer.Send("test uplink maximum 2");
+            mServer.WaitFor(@"answer to ThroughputTest key \d+: Ack");
+            mServer.Send("test downlink maximum 1");
+            mServer.WaitFor(@"answer to ThroughputTest key \d+: NAck TestInProgress");
+            mServer.Send("ping");
+            mServer.WaitFor(@"answer to Ping key \d+: NAck TestInProgress");
+            mServer.WaitFor(@"uplink test \d+ complete", 20);
+            mClient.WaitForStatus("UDP Uplink Test Finished");
+        }
+    }
+}
