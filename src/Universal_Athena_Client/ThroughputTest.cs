@@ -65,6 +65,30 @@ namespace DorteRa.UniversalAthenaClient
             PostTrace("ThroughputTest()");
         }
 
+        // A ThroughputTest command's content: every setting but HostName, in the order declared, each an Int16 (the ports UInt16).
+        public static ThroughputTest Read(byte[] Content)
+        {
+            ByteArrayParser Parser = new ByteArrayParser(Content);
+            ThroughputTest Test = new ThroughputTest();
+            Test.ActivityID = Parser.ReadInt16();
+            Test.PortDL = Parser.ReadUInt16();
+            Test.PortUL = Parser.ReadUInt16();
+            Test.Protocol = (ThroughputProtocol)Parser.ReadInt16();
+            Test.Direction = (ThroughputDirection)Parser.ReadInt16();
+            Test.Duration = Parser.ReadInt16();
+            Test.DownlinkTrafficMode = (ThroughputRate)Parser.ReadInt16();
+            Test.UplinkTrafficMode = (ThroughputRate)Parser.ReadInt16();
+            Test.DownlinkBurstDuration = (BurstDuration)Parser.ReadInt16();
+            Test.UplinkBurstDuration = (BurstDuration)Parser.ReadInt16();
+            Test.DownlinkTrafficToPauseRatio = (TrafficToPauseRatio)Parser.ReadInt16();
+            Test.UplinkTrafficToPauseRatio = (TrafficToPauseRatio)Parser.ReadInt16();
+            Test.DownlinkInterval = Parser.ReadInt16();
+            Test.UplinkInterval = Parser.ReadInt16();
+            Test.DownlinkPacketSize = Parser.ReadInt16();
+            Test.UplinkPacketSize = Parser.ReadInt16();
+            return Test;
+        }
+
         public bool Start()
         {
             bool vRetVal = false;
