@@ -13,6 +13,7 @@ namespace Windows.UI.Xaml.Controls
         readonly List<FrameworkElement> named = new List<FrameworkElement>();
 
         public Frame Frame { get; internal set; }
+        public NavigationCacheMode NavigationCacheMode { get; set; }
 
         public object FindName(string name) => named.Find(e => e.Name == name);
 
@@ -33,6 +34,7 @@ namespace Windows.UI.Xaml.Controls
     public class Frame : FrameworkElement
     {
         readonly Stack<Type> backStack = new Stack<Type>();
+        readonly Dictionary<Type, Page> pageCache = new Dictionary<Type, Page>();
 
         public object Content { get; set; }
         public event NavigationFailedEventHandler NavigationFailed;
@@ -40,7 +42,7 @@ namespace Windows.UI.Xaml.Controls
         public bool Navigate(Type sourcePageType) => Show(sourcePageType, null, NavigationMode.New);
         public bool Navigate(Type sourcePageType, object parameter) => Show(sourcePageType, parameter, NavigationMode.New);
 
-        // A new instance of the previous page, as with UWP's default NavigationCacheMode.
+        // The previous page: its kept instance when it asks to be kept, else a new one (the default, Disabled).
         public void GoBack()
         {
             if (backStack.Count == 0) throw new InvalidOperationException("There is no page to go back to.");
@@ -53,7 +55,7 @@ namespace Windows.UI.Xaml.Controls
             Action show = () =>
             {
                 Page page;
-                try { page = (Page)Activator.CreateInstance(pageType); }
+                try { page = pageCache.TryGetValue(pageType, out var kept) ? kept : (Page)Activator.CreateInstance(pageType); }
                 catch (Exception e)
                 {
                     var failure = e is TargetInvocationException t ? t.InnerException : e;
@@ -62,6 +64,7 @@ namespace Windows.UI.Xaml.Controls
                     return;
                 }
                 if (mode == NavigationMode.New && Content != null) backStack.Push(Content.GetType());
+                if (page.NavigationCacheMode != NavigationCacheMode.Disabled) pageCache[pageType] = page;
                 page.Frame = this;
                 Content = page;
                 shown = true;
@@ -154,6 +157,8 @@ namespace Windows.UI.Xaml.Navigation
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
 
     public enum NavigationMode { New, Back, Forward, Refresh }
+
+    public enum NavigationCacheMode { Disabled, Required, Enabled }
 
     public sealed class NavigationEventArgs
     {

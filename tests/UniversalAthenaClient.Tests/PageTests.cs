@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.RegularExpressions;
 using Windows.Foundation.Collections;
 using Windows.Security.ExchangeActiveSyncProvisioning;
@@ -80,6 +81,7 @@ namespace DorteRa.UniversalAthenaClient.Tests
         public void AutoStartConnectsAtLaunch()
         {
             using (var server = new TestSocket())
+            using (var moved = new TestSocket())
             {
                 Values.Clear();
                 Values["address"] = "127.0.0.1";
@@ -87,9 +89,32 @@ namespace DorteRa.UniversalAthenaClient.Tests
                 Values["name"] = "Bench 7";
                 Values["autostart"] = true;
                 Launch();
-                Assert.Equal(AthenaCmdType.Attach, server.Receive().Command);
-                Values.Clear();
+                var attach = server.Receive();
+                Assert.Equal(AthenaCmdType.Attach, attach.Command);
+
+                // With no serial number saved, the client information still holds all 15 fields, SERIAL_NUMBER empty.
+                var info = new BinaryReader(new MemoryStream(attach.Content));
+                Assert.Equal(15, info.ReadInt16());
+                var fields = new Dictionary<short, string>();
+                while (info.BaseStream.Position < info.BaseStream.Length)
+                    fields[info.ReadInt16()] = Encoding.ASCII.GetString(info.ReadBytes(info.ReadInt16()));
+                Assert.Equal(15, fields.Count);
+                Assert.Equal("", fields[(short)ClientInfoEnum.SERIAL_NUMBER]);
+
+                // Main is kept while Settings is shown: back on it, Disconnect still stops the running client,
+                // and the next Connect goes to the port changed there.
+                WindowlessHost.Input("SettingsButton");
+                WindowlessHost.Input("PortTextBox=" + moved.Port);
+                WindowlessHost.Input("BackButton");
                 WindowlessHost.Input("DisconnectButton");
+                server.Receive(AthenaCmdType.Release);
+                var screen = WindowlessHost.Screen();
+                Assert.Contains("AthenaStatusTextBlock: Not Running", screen);
+                Assert.Contains("PortTextBlock: " + moved.Port, screen);
+                WindowlessHost.Input("ConnectButton");
+                moved.Receive(AthenaCmdType.Attach);
+                WindowlessHost.Input("DisconnectButton");
+                Values.Clear();
             }
         }
 

@@ -112,15 +112,15 @@ namespace DorteRa.UniversalAthenaClient.Tests
 
         public int Port => ((IPEndPoint)mSocket.LocalEndPoint).Port;
 
-        public (short Version, AthenaCmdType Command, short Key) Receive()
+        public (short Version, AthenaCmdType Command, short Key, byte[] Content) Receive()
         {
             var data = new byte[2048];
             int count = mSocket.ReceiveFrom(data, ref mClient);
             Assert.Equal("Athena", Encoding.ASCII.GetString(data, 0, 6));
-            return (BitConverter.ToInt16(data, 6), (AthenaCmdType)BitConverter.ToInt16(data, 8), BitConverter.ToInt16(data, 10));
+            return (BitConverter.ToInt16(data, 6), (AthenaCmdType)BitConverter.ToInt16(data, 8), BitConverter.ToInt16(data, 10), data[14..count]);
         }
 
-        public (short Version, AthenaCmdType Command, short Key) Receive(AthenaCmdType command)
+        public (short Version, AthenaCmdType Command, short Key, byte[] Content) Receive(AthenaCmdType command)
         {
             var received = Receive();
             while (received.Command != command)

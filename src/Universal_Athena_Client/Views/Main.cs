@@ -28,7 +28,7 @@ namespace DorteRa.UniversalAthenaClient.Views
         ApplicationDataContainer mLocalSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
         String mName;
         String mAddress;
-        String mSerialNumber;
+        String mSerialNumber = "";
         int mPort;
         bool mAutoStart;
         bool mSystemResource;

@@ -9,17 +9,13 @@ namespace DorteRa.UniversalAthenaClient.Views
         public Main()
         {
             InitializeComponent();
+            NavigationCacheMode = NavigationCacheMode.Required;
             LoadSavedSettings();
             InitializeTextBoxes();
             DisplayBarcode();
 
             mAthenaClient = new AthenaClient2();
-            mAthenaClient.Address = mAddress;
-            mAthenaClient.Port = mPort;
-            mAthenaClient.Name = mName;
-            mAthenaClient.SerialNumber = mSerialNumber;
-            mAthenaClient.IsResource = mSystemResource;
-            mAthenaClient.AutoStart = mAutoStart;
+            SetClientSettings();
             mAthenaClient.StatusUpdate += (sender, Message) => RunOnDispatcher(() => DisplayCommand(Message));
             mAthenaClient.ConnectionUpdate += (sender, Message) => RunOnDispatcher(() => DisplayConnectionState(Message));
             mAthenaClient.AthenaUpdate += (sender, Message) => RunOnDispatcher(() => DisplayAthenaState(Message));
@@ -29,10 +25,30 @@ namespace DorteRa.UniversalAthenaClient.Views
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
+            // Back from Settings, the kept page takes up the saved settings; its status and history stay.
+            if (e.NavigationMode == NavigationMode.Back)
+            {
+                LoadSavedSettings();
+                AddressTextBlock.Text = mAddress;
+                PortTextBlock.Text = mPort.ToString();
+                DisplayBarcode();
+                SetClientSettings();
+            }
+
             if (mAutoStart && e.NavigationMode == NavigationMode.New)
             {
                 ConnectButton_Click(this, null);
             }
+        }
+
+        private void SetClientSettings()
+        {
+            mAthenaClient.Address = mAddress;
+            mAthenaClient.Port = mPort;
+            mAthenaClient.Name = mName;
+            mAthenaClient.SerialNumber = mSerialNumber;
+            mAthenaClient.IsResource = mSystemResource;
+            mAthenaClient.AutoStart = mAutoStart;
         }
 
         private void RunOnDispatcher(DispatchedHandler Handler)
