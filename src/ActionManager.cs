@@ -87,7 +87,7 @@ namespace DorteRa.UniversalAthenaClient
                     {
                         tries += 1;
                         SendAttach(mWaitForAckKey);
-                        Task.Delay(400).Wait();
+                        await Task.Delay(400);
                     } while (!mAcked && tries < 4);
 
                     if (mAcked)
@@ -519,7 +519,7 @@ namespace DorteRa.UniversalAthenaClient
                 string Name = mDeviceName;
                 string Manufacturer = info.SystemManufacturer;
                 string Model = info.SystemProductName;
-                string ID = "12345678";
+                string ID = GetId();
                 string OS = info.OperatingSystem;
                 string Version = sysVersion;
                 string SW = "N/A";

@@ -66,7 +66,7 @@ namespace DorteRa.UniversalAthenaClient
                             PostConnectionStatus("Unable To Connect @ " + sTime);
                         }
                     }
-                    Task.Delay(8000).Wait();
+                    await Task.Delay(8000);
                 }
             }
             catch (OperationCanceledException ex)

@@ -191,6 +191,7 @@ namespace DorteRa.UniversalAthenaClient
                     UplinkTest.UplinkTrafficToPauseRatio = mUplinkTrafficToPauseRatio;
                     UplinkTest.UplinkInterval = mUplinkInterval;
                     UplinkTest.UplinkPacketSize = mUplinkPacketSize;
+                    mTokenSource.Token.Register(UplinkTest.Abort);
                     UplinkTest.Start();
                 }
 
@@ -211,6 +212,7 @@ namespace DorteRa.UniversalAthenaClient
                     DownlinkTest.DownlinkBurstDuration = mDownlinkBurstDuration;
                     DownlinkTest.DownlinkTrafficToPauseRatio = mDownlinkTrafficToPauseRatio;
                     DownlinkTest.PacketSize = mDownlinkPacketSize;
+                    mTokenSource.Token.Register(DownlinkTest.Abort);
                     DownlinkTest.Start();
                 }
                 return true;

@@ -33,6 +33,20 @@ namespace DorteRa.UniversalAthenaClient.Tests
         }
 
         [Fact]
+        public void StopAfterAnAckedAttachStillWaitsForTheReleaseAck()
+        {
+            using (var server = new TestSocket())
+            {
+                var client = new Client(server.Port);
+                server.Send(AthenaCmdType.Ack, server.Receive(AthenaCmdType.Attach).Key);
+                TestSupport.WaitFor(() => client.Connection.Contains("Connected"), "Connected");
+                client.Dispose();
+                for (int i = 0; i < 4; i++)
+                    server.Receive(AthenaCmdType.Release);
+            }
+        }
+
+        [Fact]
         public void AnswersTheServersCommands()
         {
             using (var client = new Client(12105))

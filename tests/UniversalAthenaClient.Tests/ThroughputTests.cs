@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using Windows.Networking;
 using Xunit;
 
 namespace DorteRa.UniversalAthenaClient.Tests
@@ -74,6 +76,34 @@ namespace DorteRa.UniversalAthenaClient.Tests
                 @"uplink test \d+ complete: client sent (?<sent>\d+), server received (?<received>\d+)");
             var share = int.Parse(mServer.WaitFor(@"traffic (\d+)% of").Groups[1].Value);
             Assert.InRange(share, 30, 70);
+        }
+
+        [Fact]
+        public void AbortStopsBothDirectionsOfARunningTest()
+        {
+            using (var downlink = new TestSocket())
+            using (var uplink = new TestSocket())
+            {
+                var content = new MemoryStream();
+                var writer = new BinaryWriter(content);
+                foreach (int value in new[] { 7, downlink.Port, uplink.Port, 0, 2, 30, 0, 0, 100, 100, 1, 1, 10, 10, 1024, 1024 })
+                    writer.Write((short)value);
+                var test = ThroughputTest.Read(content.ToArray());
+                test.HostName = new HostName("127.0.0.1");
+                var status = new ConcurrentQueue<string>();
+                bool complete = false;
+                test.Status += status.Enqueue;
+                test.Complete += () => complete = true;
+
+                Assert.True(test.Start());
+                foreach (var server in new[] { downlink, uplink })
+                    server.Send(AthenaCmdType.Ack, server.Receive(AthenaCmdType.Started).Key);
+                Thread.Sleep(500);
+                test.Abort();
+                TestSupport.WaitFor(() => complete, "the aborted test to complete", 5);
+                Assert.Contains("UDP Uplink Test Aborted", status);
+                Assert.Contains("UDP Downlink Test Aborted", status);
+            }
         }
 
         [Fact]

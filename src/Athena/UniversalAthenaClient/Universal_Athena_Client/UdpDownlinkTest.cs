@@ -348,7 +348,7 @@ namespace DorteRa.UniversalAthenaClient
 
                         if (DateTime.Now > end)
                             break;
-                    } while (mRunning);
+                    } while (mRunning && !mTokenSource.IsCancellationRequested);
                 }
                 else if (mDownlinkTrafficMode == ThroughputRate.Burst)
                 {
@@ -361,7 +361,7 @@ namespace DorteRa.UniversalAthenaClient
                     {
                         ClientReceive();
 
-                    } while (DateTime.Now < end && mRunning);
+                    } while (DateTime.Now < end && mRunning && !mTokenSource.IsCancellationRequested);
                 }
 
                 if (mRunning)
@@ -404,6 +404,8 @@ namespace DorteRa.UniversalAthenaClient
 
                     PerformDownlinkThroughputMeasurement();
 
+                    mTokenSource.Token.ThrowIfCancellationRequested();
+
                     PostDebug("UdpDownlinkTest.Test() - Received Packet Count: " + mDLPacketCount);
 
                     if (SendCompleteCommand())
@@ -417,9 +419,9 @@ namespace DorteRa.UniversalAthenaClient
                     PostStatus("UDP Downlink Test Failed To Start");
                 }
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
-                PostDebug("UdpDownlinkTest.Test() TaskCanceledException: " + e.Message);
+                PostDebug("UdpDownlinkTest.Test() OperationCanceledException: " + e.Message);
                 PostStatus("UDP Downlink Test Aborted");
             }
             catch (Exception e)

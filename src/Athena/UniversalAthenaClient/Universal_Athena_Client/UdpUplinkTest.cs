@@ -321,7 +321,7 @@ namespace DorteRa.UniversalAthenaClient
 
                         mSentPacketCount++;
 
-                    } while (l_timer.ElapsedMilliseconds < mDuration * 1000);
+                    } while (l_timer.ElapsedMilliseconds < mDuration * 1000 && !mTokenSource.IsCancellationRequested);
 
                     l_timer.Stop();
 
@@ -367,7 +367,7 @@ namespace DorteRa.UniversalAthenaClient
                             l_timerCompare = l_timer.ElapsedMilliseconds + mUplinkInterval;
                         }
 
-                    } while (l_timer.ElapsedMilliseconds < mDuration * 1000);
+                    } while (l_timer.ElapsedMilliseconds < mDuration * 1000 && !mTokenSource.IsCancellationRequested);
 
                     l_timer.Stop();
 
@@ -410,12 +410,12 @@ namespace DorteRa.UniversalAthenaClient
 
                     PostDebug("UdpUplinkTest2.ProcessCommands() - Tx TRAFFIC");
 
-                    for (int i = 0; i < numberOfLoops; i++)
+                    for (int i = 0; i < numberOfLoops && !mTokenSource.IsCancellationRequested; i++)
                     {
                         Stopwatch l_timer = new Stopwatch();
                         l_timer.Start();
 
-                        while (l_timer.ElapsedMilliseconds <= period)
+                        while (l_timer.ElapsedMilliseconds <= period && !mTokenSource.IsCancellationRequested)
                         {
                             byte[] l_packetArray = BitConverter.GetBytes(mSentPacketCount);
                             data[7] = l_packetArray[0];
@@ -438,7 +438,7 @@ namespace DorteRa.UniversalAthenaClient
                             mSentPacketCount++;
                         }
 
-                        while (l_timer.ElapsedMilliseconds <= period + delay) { }
+                        while (l_timer.ElapsedMilliseconds <= period + delay && !mTokenSource.IsCancellationRequested) { }
 
                         l_timer.Stop();
                     }
@@ -526,6 +526,8 @@ namespace DorteRa.UniversalAthenaClient
 
                     PerformUplinkThroughputMeasurement();
 
+                    mTokenSource.Token.ThrowIfCancellationRequested();
+
                     if (SendCompleteCommand())
                         PostDebug("UdpUplinkTest2.Test() - Server has acknowledged test complete");
                     else
@@ -537,9 +539,9 @@ namespace DorteRa.UniversalAthenaClient
                     PostStatus("UDP Uplink Test Failed To Start");
                 }
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
-                PostDebug("UdpUplinkTest2.Test() TaskCanceledException: " + e.Message);
+                PostDebug("UdpUplinkTest2.Test() OperationCanceledException: " + e.Message);
                 PostStatus("UDP Uplink Test Aborted");
             }
             catch (Exception e)

@@ -112,6 +112,7 @@ namespace DorteRa.UniversalAthenaClient
                 mShutDownConnectTask = true;
 
                 mWaitForAckKey = GenerateKey();
+                mAcked = false;
 
                 // try 4 times to get an Ack
                 int index = 0;
