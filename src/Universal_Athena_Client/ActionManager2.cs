@@ -559,7 +559,7 @@ namespace DorteRa.UniversalAthenaClient
                 string Location = "N/A";
                 string SSID = "N/A";
 
-                var ids = new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 101, 102, 201, 202, 203 };
+                var ids = new[] { ClientInfoTag.DeviceName, ClientInfoTag.DeviceManufacturer, ClientInfoTag.DeviceModel, ClientInfoTag.DeviceID, ClientInfoTag.DeviceOS, ClientInfoTag.DeviceVersion, ClientInfoTag.DeviceSW, ClientInfoTag.DeviceHW, ClientInfoTag.DeviceIsResource, ClientInfoTag.ClientVersion, ClientInfoTag.DIDIntegrated, ClientInfoTag.DBSIntegrated, ClientInfoTag.SIM_MCC, ClientInfoTag.SIM_MNC, ClientInfoTag.SIM_MSISDN };
                 var values = new[] { mDeviceName, deviceInfo.SystemManufacturer, deviceInfo.SystemProductName, mSerialNumber, deviceInfo.OperatingSystem, deviceFamilyVersion, "N/A", "", isResource, Version, IsOwner, IsEventReporting, Location, SSID, mPhoneNumber };
 
                 int Length = ids.Length;

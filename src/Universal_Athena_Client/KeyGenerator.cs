@@ -6,7 +6,7 @@ namespace DorteRa.UniversalAthenaClient
 
         public static int NewKey()
         {
-            if (mLastKey >= 32767)
+            if (mLastKey >= short.MaxValue)
             {
                 mLastKey = 1;
             }

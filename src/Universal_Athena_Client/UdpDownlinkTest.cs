@@ -140,7 +140,7 @@ namespace DorteRa.UniversalAthenaClient
                 int key = KeyGenerator.NewKey();
 
                 ByteArrayBuilder cmdBuffer = new ByteArrayBuilder();
-                cmdBuffer.Add((Int16)300);
+                cmdBuffer.Add((Int16)AthenaCmdType.ThroughputTest);
                 cmdBuffer.Add((Int16)mActivityId);
 
                 byte[] data = CmdBuilder.Construct(key, AthenaCmdType.Started, cmdBuffer.GetBytes());
@@ -187,7 +187,7 @@ namespace DorteRa.UniversalAthenaClient
                 int key = KeyGenerator.NewKey();
 
                 ByteArrayBuilder cmdBuffer = new ByteArrayBuilder();
-                cmdBuffer.Add((Int16)300);
+                cmdBuffer.Add((Int16)AthenaCmdType.ThroughputTest);
                 cmdBuffer.Add((Int16)mActivityId);
                 cmdBuffer.Add(mDLPacketCount);
                 cmdBuffer.Add((Int16)0);
@@ -264,7 +264,7 @@ namespace DorteRa.UniversalAthenaClient
                         {
                             switch (responseCmd.CommandID)
                             {
-                                case 1:
+                                case (int)AthenaCmdType.Ack:
                                     PostTrace("UdpDownlinkTest.ProcessCommands() - Ack Received");
                                     if (responseCmd.MessageKey == mWaitForAckKey)
                                     {
@@ -434,7 +434,7 @@ namespace DorteRa.UniversalAthenaClient
                 mRunning = false;
                 mClient.Dispose();
 
-                PostComplete(1);
+                PostComplete((int)ThroughputDirection.Downlink);
             }
         }
 

@@ -101,7 +101,7 @@ namespace DorteRa.UniversalAthenaClient
                 PostTrace("UdpUplinkTest2.SendStartCommand()");
 
                 ByteArrayBuilder cmdBuffer = new ByteArrayBuilder();
-                cmdBuffer.Add((Int16)300);
+                cmdBuffer.Add((Int16)AthenaCmdType.ThroughputTest);
                 cmdBuffer.Add((Int16)mActivityId);
 
                 int key = KeyGenerator.NewKey();
@@ -147,7 +147,7 @@ namespace DorteRa.UniversalAthenaClient
                 PostTrace("UdpUplinkTest2.SendCompleteCommand()");
 
                 ByteArrayBuilder cmdBuffer = new ByteArrayBuilder();
-                cmdBuffer.Add((Int16)300);
+                cmdBuffer.Add((Int16)AthenaCmdType.ThroughputTest);
                 cmdBuffer.Add((Int16)mActivityId);
                 cmdBuffer.Add(mSentPacketCount);
 
@@ -241,7 +241,7 @@ namespace DorteRa.UniversalAthenaClient
                     {
                         switch (responseCmd.CommandID)
                         {
-                            case 1:
+                            case (int)AthenaCmdType.Ack:
                                 PostTrace("UdpUplinkTest.ProcessCommands() - Ack Received");
                                 if (responseCmd.MessageKey == mWaitForAckKey)
                                 {
@@ -552,7 +552,7 @@ namespace DorteRa.UniversalAthenaClient
 
             mClient.Dispose();
 
-            PostComplete(0);
+            PostComplete((int)ThroughputDirection.Uplink);
         }
 
         void PostComplete(int Direction)
