@@ -469,8 +469,6 @@ namespace DorteRa.UniversalAthenaClient
 
                 var connectedProfile = await mWiFiAdapter.NetworkAdapter.GetConnectedProfileAsync();
 
-                var details = connectedProfile.WlanConnectionProfileDetails;
-
                 var level = connectedProfile.GetNetworkConnectivityLevel();
 
                 PostStatus("Connectivity: " + level.ToString());
@@ -504,13 +502,6 @@ namespace DorteRa.UniversalAthenaClient
                 ulong revision = (version & 0x000000000000FFFFL);
                 string sysVersion = string.Format("{0}.{1}.{2}.{3}", major, minor, build, revision);
                 EasClientDeviceInformation info = new EasClientDeviceInformation();
-
-
-                var manufacturer = info.SystemManufacturer;
-                var model = info.SystemProductName;
-                var deviceId = info.OperatingSystem;
-                var version1 = info.SystemHardwareVersion;
-                var version2 = info.SystemFirmwareVersion;
 
                 builder.Add((short)ClientInfoTag.MessageVersion);  // Client_info message version
 

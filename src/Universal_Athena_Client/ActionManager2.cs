@@ -562,8 +562,7 @@ namespace DorteRa.UniversalAthenaClient
                 var ids = new[] { ClientInfoTag.DeviceName, ClientInfoTag.DeviceManufacturer, ClientInfoTag.DeviceModel, ClientInfoTag.DeviceID, ClientInfoTag.DeviceOS, ClientInfoTag.DeviceVersion, ClientInfoTag.DeviceSW, ClientInfoTag.DeviceHW, ClientInfoTag.DeviceIsResource, ClientInfoTag.ClientVersion, ClientInfoTag.DIDIntegrated, ClientInfoTag.DBSIntegrated, ClientInfoTag.SIM_MCC, ClientInfoTag.SIM_MNC, ClientInfoTag.SIM_MSISDN };
                 var values = new[] { mDeviceName, deviceInfo.SystemManufacturer, deviceInfo.SystemProductName, mSerialNumber, deviceInfo.OperatingSystem, deviceFamilyVersion, "N/A", "", isResource, Version, IsOwner, IsEventReporting, Location, SSID, mPhoneNumber };
 
-                int Length = ids.Length;
-                Info.Add((short)Length);
+                Info.Add((short)ids.Length);
                 for (int index = 0; index < ids.Length; index++)
                 {
                     Info.Add((short)ids[index]);

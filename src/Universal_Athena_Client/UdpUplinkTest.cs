@@ -286,7 +286,7 @@ namespace DorteRa.UniversalAthenaClient
 
                 mSentPacketCount = 0;
 
-                float clockRateNano = ((float)1 / (float)Stopwatch.Frequency) * 10000000;
+                float clockRateNano = (1f / Stopwatch.Frequency) * 10000000;
  
                 if (mUplinkTrafficMode == ThroughputRate.Maximum)
                 {
@@ -382,9 +382,7 @@ namespace DorteRa.UniversalAthenaClient
                     int period = (int)mUplinkBurstDuration;
                     int delay = period * (int)mUplinkTrafficToPauseRatio;
 
-                    BurstDuration l_dur = mUplinkBurstDuration;
-
-                    switch (l_dur)
+                    switch (mUplinkBurstDuration)
                     {
                         case BurstDuration._1000ms:
                             numberOfLoops = mDuration;

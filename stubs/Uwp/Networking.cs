@@ -75,17 +75,9 @@ namespace Windows.Networking.Connectivity
         public Guid NetworkId { get; }
     }
 
-    public sealed class WlanConnectionProfileDetails
-    {
-        internal WlanConnectionProfileDetails() { }
-    }
-
     public sealed class ConnectionProfile
     {
         internal ConnectionProfile() { }
-
-        // No Wi-Fi here.
-        public WlanConnectionProfileDetails WlanConnectionProfileDetails => null;
 
         public NetworkConnectivityLevel GetNetworkConnectivityLevel() =>
             NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up

@@ -48,7 +48,6 @@ namespace Windows.Security.ExchangeActiveSyncProvisioning
         {
             SystemManufacturer = Dmi("sys_vendor");
             SystemProductName = Dmi("product_name");
-            SystemHardwareVersion = Dmi("product_version");
             SystemFirmwareVersion = Dmi("bios_version");
             string os = RuntimeInformation.OSDescription.Trim();
             OperatingSystem = global::System.OperatingSystem.IsLinux() ? "Linux" : os.Length > 0 ? os : "Unknown";
@@ -57,7 +56,6 @@ namespace Windows.Security.ExchangeActiveSyncProvisioning
         public string OperatingSystem { get; }
         public string SystemManufacturer { get; }
         public string SystemProductName { get; }
-        public string SystemHardwareVersion { get; }
         public string SystemFirmwareVersion { get; }
 
         static string Dmi(string name)

@@ -87,7 +87,6 @@ namespace DorteRa.UniversalAthenaClient.Views
                     byte B = pixelData[i];
                     byte G = pixelData[i + 1];
                     byte R = pixelData[i + 2];
-                    byte X = pixelData[i + 3];
                 
                     // Yellow - Set background White
                     if (R == 255 && G == 255 && B == 0)
@@ -189,9 +188,9 @@ namespace DorteRa.UniversalAthenaClient.Views
 
         private void DisplayCommand(String Message)
         {
-            String sMessage = Convert.ToString(System.DateTime.Now.Hour.ToString("00") + ":" + 
-                                               System.DateTime.Now.Minute.ToString("00") + ":" + 
-                                               System.DateTime.Now.Second.ToString("00")) + " - " + Message;
+            String sMessage = System.DateTime.Now.Hour.ToString("00") + ":" + 
+                              System.DateTime.Now.Minute.ToString("00") + ":" + 
+                              System.DateTime.Now.Second.ToString("00") + " - " + Message;
             Command12TextBlock.Text = Command11TextBlock.Text;
             Command11TextBlock.Text = Command10TextBlock.Text;
             Command10TextBlock.Text = Command9TextBlock.Text;
@@ -275,7 +274,6 @@ namespace DorteRa.UniversalAthenaClient.Views
 
         public void LogDebug(String Message)
         {
-            String fMessage = Message;
             try
             {
                 if (null != mStreamWriter)
@@ -295,7 +293,7 @@ namespace DorteRa.UniversalAthenaClient.Views
                     }
                     DateTime Now = DateTime.Now;
                     String dMessage = (Now.Hour.ToString("00") + ":" + Now.Minute.ToString("00") + ":" + Now.Second.ToString("00") + "." + Now.Millisecond.ToString("000"));
-                    mStreamWriter.WriteLine(dMessage + " - " + fMessage);
+                    mStreamWriter.WriteLine(dMessage + " - " + Message);
                     mStreamWriter.Flush();
                     mFileStream.Flush();
                     mLogFileSizeCheckInterval++;
