@@ -527,8 +527,8 @@ namespace DorteRa.UniversalAthenaClient
                 }
 
                 var connectionProfile = await mWiFiAdapter.NetworkAdapter.GetConnectedProfileAsync();
-                var t = connectionProfile.GetNetworkConnectivityLevel();
-                PostStatus("Connectivity: " + t.ToString());
+                var level = connectionProfile.GetNetworkConnectivityLevel();
+                PostStatus("Connectivity: " + level.ToString());
             }
             catch (Exception Ex)
             {

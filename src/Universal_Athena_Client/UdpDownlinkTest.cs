@@ -388,13 +388,13 @@ namespace DorteRa.UniversalAthenaClient
                 mInTrafficMode = false;
                 mInEndMode = false;
 
-                SocketAsyncEventArgs mConnectArgs = new SocketAsyncEventArgs();
-                mConnectArgs.RemoteEndPoint = mRemoteEndPoint;
+                SocketAsyncEventArgs connectArgs = new SocketAsyncEventArgs();
+                connectArgs.RemoteEndPoint = mRemoteEndPoint;
 
                 mClient.ReceiveBufferSize = 209715200;
                 mClient.SendBufferSize = 1000 * mDownlinkPacketSize;
 
-                mClient.ConnectAsync(mConnectArgs);
+                mClient.ConnectAsync(connectArgs);
 
                 PostDebug("UdpDownlinkTest.Test() - Connected to server");
 

@@ -508,13 +508,13 @@ namespace DorteRa.UniversalAthenaClient
 
             try
             {
-                SocketAsyncEventArgs mConnectArgs = new SocketAsyncEventArgs();
-                mConnectArgs.RemoteEndPoint = mRemoteEndPoint;
+                SocketAsyncEventArgs connectArgs = new SocketAsyncEventArgs();
+                connectArgs.RemoteEndPoint = mRemoteEndPoint;
 
                 mClient.ReceiveBufferSize = 1000 * mUplinkPacketSize;
                 mClient.SendBufferSize = 1000 * mUplinkPacketSize;
 
-                mClient.ConnectAsync(mConnectArgs);
+                mClient.ConnectAsync(connectArgs);
 
                 PostDebug("UdpUplinkTest2.Test() - Connected to server");
 

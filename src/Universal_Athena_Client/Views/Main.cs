@@ -60,11 +60,11 @@ namespace DorteRa.UniversalAthenaClient.Views
                 
                 String version = AnalyticsInfo.VersionInfo.DeviceFamilyVersion;
                 UInt64 v = UInt64.Parse(version);
-                UInt64 v1 = (v & 0xFFFF000000000000L) >> 48;
-                UInt64 v2 = (v & 0x0000FFFF00000000L) >> 32;
-                UInt64 v3 = (v & 0x00000000FFFF0000L) >> 16;
-                UInt64 v4 = (v & 0x000000000000FFFFL);
-                String BarcodeVersion = "V:" + String.Format("{0}.{1}.{2}.{3}", v1, v2, v3, v4);
+                UInt64 major = (v & 0xFFFF000000000000L) >> 48;
+                UInt64 minor = (v & 0x0000FFFF00000000L) >> 32;
+                UInt64 build = (v & 0x00000000FFFF0000L) >> 16;
+                UInt64 revision = (v & 0x000000000000FFFFL);
+                String BarcodeVersion = "V:" + String.Format("{0}.{1}.{2}.{3}", major, minor, build, revision);
 
                 EasClientDeviceInformation Info = new EasClientDeviceInformation();
 
@@ -73,9 +73,9 @@ namespace DorteRa.UniversalAthenaClient.Views
                 String BarcodeFirmware = "BB:" + Info.SystemFirmwareVersion;
                 String BarcodeSerialNumber = "SN:" + mSerialNumber;
 
-                String Barcode1 = BarcodeMake + BarcodeModel + BarcodeSerialNumber + BarcodeVersion + BarcodeFirmware;
+                String BarcodeText = BarcodeMake + BarcodeModel + BarcodeSerialNumber + BarcodeVersion + BarcodeFirmware;
 
-                BitMatrix bitMatrix = qRCodeWriter.encode(Barcode1, ZXing.BarcodeFormat.QR_CODE, 200, 200);
+                BitMatrix bitMatrix = qRCodeWriter.encode(BarcodeText, ZXing.BarcodeFormat.QR_CODE, 200, 200);
 
                 BarcodeWriter barcodeWriter = new BarcodeWriter();
                 barcodeWriter.Format = ZXing.BarcodeFormat.QR_CODE;
@@ -210,8 +210,8 @@ namespace DorteRa.UniversalAthenaClient.Views
             try
             {
                 // Cleanup Debug File Path
-                StorageFolder mgFolder = Windows.Storage.ApplicationData.Current.LocalFolder;
-                DirectoryInfo dir = new DirectoryInfo(mgFolder.Path);
+                StorageFolder localFolder = Windows.Storage.ApplicationData.Current.LocalFolder;
+                DirectoryInfo dir = new DirectoryInfo(localFolder.Path);
                 
                 // Get debug files
                 FileInfo[] files = dir.GetFiles();
@@ -221,26 +221,26 @@ namespace DorteRa.UniversalAthenaClient.Views
                 {
                     // We have reached the maximum number of debug files to save, Prune older ones
                     DateTime creation = DateTime.UtcNow;
-                    FileInfo NewestFile = null;
+                    FileInfo OldestFile = null;
                     foreach (FileInfo file in files)
                     {
                         DateTime CurrentFileCreation = file.LastWriteTimeUtc;
                         if(CurrentFileCreation < creation)
                         {
                             creation = CurrentFileCreation;
-                            NewestFile = file;
+                            OldestFile = file;
                         }
                     }
-                    if( NewestFile != null )
+                    if( OldestFile != null )
                     {
-                        NewestFile.Delete();
+                        OldestFile.Delete();
                     }
                 }
                 
                 // Create new Debug file
                 DateTime st = DateTime.Now;
                 mLogFilename = "AthenaLog_" + st.Ticks.ToString() + ".txt";
-                mLogFilename = Path.Combine(mgFolder.Path, mLogFilename);
+                mLogFilename = Path.Combine(localFolder.Path, mLogFilename);
                 mFileStream = new FileStream(mLogFilename, FileMode.Create);
                 mStreamWriter = new StreamWriter(mFileStream);
             }
