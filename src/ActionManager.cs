@@ -11,6 +11,7 @@ using Windows.Security.ExchangeActiveSyncProvisioning;
 using Windows.Storage.Streams;
 using Windows.System.Profile;
 
+using System.Threading;
 using System.Threading.Tasks;
 
 
@@ -25,11 +26,12 @@ namespace DorteRa.UniversalAthenaClient
         private int mPort;
         private string mDeviceName;
         private bool mIsResource;
-        private string mPhoneNumber;
+        private string mPhoneNumber = "";
         private int mLastCommandKey;
         private byte[] buffer;
         private DatagramSocket mClient;
         private DataWriter  mWriter;
+        private readonly SemaphoreSlim mSendLock = new SemaphoreSlim(1);
         private int mWaitForAckKey;
         private bool mAcked;
         private WiFiAdapter mWiFiAdapter;
@@ -153,7 +155,7 @@ namespace DorteRa.UniversalAthenaClient
 
         private async void SendCommand(byte[] Command)
         {
-
+            await mSendLock.WaitAsync();
             try
             {
                 PostTrace("ActionManager.SendCommand()");
@@ -166,6 +168,10 @@ namespace DorteRa.UniversalAthenaClient
             {
                 PostStatus("Send Command Exception: " + ex.Message);
                 PostDebug("ActionManager.SendCommand() Exception: " + ex.Message);
+            }
+            finally
+            {
+                mSendLock.Release();
             }
         }
 
@@ -380,6 +386,8 @@ namespace DorteRa.UniversalAthenaClient
             catch (Exception Ex)
             {
                 PostDebug("ActionManager.ProcessThroughputTest() Exception: " + Ex.Message);
+                mTestInProgress = false;
+                SendNAck(Key, AthenaCmdType.TestFailedToStart);
             }
         }
 
@@ -438,7 +446,7 @@ namespace DorteRa.UniversalAthenaClient
                 catch { }
             }
 
-            return IPAddress.Parse(hostnames.Last());
+            return hostnames.Count == 0 ? null : IPAddress.Parse(hostnames.Last());
         }
 
         private async Task InitializeFirstAdapter()
@@ -613,7 +621,7 @@ namespace DorteRa.UniversalAthenaClient
             }
             else
             {
-                throw new Exception("NO API FOR DEVICE ID PRESENT!");
+                id = "";
             }
 
             return id;

@@ -28,10 +28,14 @@ namespace DorteRa.UniversalAthenaClient
         /// <param name="e">Details about the launch request and process.</param>
         protected override void OnLaunched(LaunchActivatedEventArgs e)
         {
-            Frame rootFrame = new Frame();
-            rootFrame.NavigationFailed += OnNavigationFailed;
-            rootFrame.Navigate(typeof(Views.Main), e.Arguments);
-            Window.Current.Content = rootFrame;
+            // Launched again while running: the window keeps its frame, its page and their history.
+            if (!(Window.Current.Content is Frame))
+            {
+                Frame rootFrame = new Frame();
+                rootFrame.NavigationFailed += OnNavigationFailed;
+                rootFrame.Navigate(typeof(Views.Main), e.Arguments);
+                Window.Current.Content = rootFrame;
+            }
             Window.Current.Activate();
         }
 

@@ -12,6 +12,7 @@ using System.Text;
 using Windows.Devices.Enumeration;
 using Windows.Devices.WiFi;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using Windows.System.Profile;
 using Windows.Security.ExchangeActiveSyncProvisioning;
 
@@ -125,7 +126,7 @@ namespace DorteRa.UniversalAthenaClient
 
                 // now shut down the recieve task
                 mShutDownReceiveTask = true;
-                while (!mConnectTask.IsCompleted && !mReceiveTask.IsCompleted)
+                while (!mConnectTask.IsCompleted || !mReceiveTask.IsCompleted)
                 {
                     Task.Delay(400).Wait();
                 }
@@ -188,7 +189,8 @@ namespace DorteRa.UniversalAthenaClient
                                 PostConnectionStatus("Failed to Connected");
                         } while (!mAcked && index < 4);
                     }
-                    Task.Delay(10000).Wait();
+                    for (int wait = 0; wait < 25 && !mShutDownConnectTask; wait++)
+                        Task.Delay(400).Wait();
                 }
                 PostTrace("ActionManager2.ConnectProcessTask() - FINISHED");
             }
@@ -409,6 +411,8 @@ namespace DorteRa.UniversalAthenaClient
             catch (System.Exception Ex)
             {
                 PostDebug("ActionManager2.ProcessThroughputTest() Exception: " + Ex.Message);
+                mTestInProgress = false;
+                SendNAck(Key, AthenaCmdType.TestFailedToStart);
             }
         }
 
@@ -460,6 +464,7 @@ namespace DorteRa.UniversalAthenaClient
             return localEndPoint;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private int GenerateKey()
         {
             try

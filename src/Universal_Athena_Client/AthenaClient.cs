@@ -114,7 +114,7 @@ namespace DorteRa.UniversalAthenaClient
 
         private void ActionManager_Debug(string Message)
         {
-            PostTraceStatus(Message);
+            PostDebugStatus(Message);
         }
 
         private void ActionManager_Status(string Message)

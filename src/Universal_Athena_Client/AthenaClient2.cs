@@ -66,6 +66,7 @@ namespace DorteRa.UniversalAthenaClient
             try
             {
                 PostTraceStatus("AthenaClient2.Start()");
+                mActionManager?.Stop();
                 mActionManager = new ActionManager2();
                 mActionManager.Trace += ActionManager_Trace;
                 mActionManager.Debug += ActionManager_Debug;
@@ -92,6 +93,7 @@ namespace DorteRa.UniversalAthenaClient
             {
                 PostTraceStatus("AthenaClient2.Stop()");
                 mActionManager.Stop();
+                mActionManager = null;
                 PostAthenaStatus("Not Running");
             }
             catch (Exception ex)
@@ -108,7 +110,7 @@ namespace DorteRa.UniversalAthenaClient
 
         private void ActionManager_Debug(string Message)
         {
-            PostTraceStatus(Message);
+            PostDebugStatus(Message);
         }
 
         private void ActionManager_ConnectionStatus(string Message)

@@ -94,7 +94,7 @@ namespace DorteRa.UniversalAthenaClient
                                 {
                                     mContent = vByteParser.ReadBytes(mContentLength);
                                 }
-                                mIsValid = true;
+                                mIsValid = mContentLength == 0 || mContent.Length == mContentLength;
                                 break;
                             default:
                                 mIsValid = false;

@@ -158,7 +158,7 @@ namespace DorteRa.UniversalAthenaClient
 
                     WaitForAck();
 
-                    if (count >= 10)
+                    if (!mAcked && count >= 10)
                     {
                         PostDebug("UdpDownlinkTest.SendStartCommand() - Server did not respond to command");
                         return false;
@@ -173,6 +173,7 @@ namespace DorteRa.UniversalAthenaClient
             {
                 PostDebug("UdpDownlinkTest.SendStartCommand() Exception: " + e.Message);
                 PostStatus("Send Command Error: " + e.Message);
+                return false;
             }
 
             return true;
@@ -207,7 +208,7 @@ namespace DorteRa.UniversalAthenaClient
 
                     WaitForAck();
 
-                    if (count >= 10)
+                    if (!mAcked && count >= 10)
                     {
                         PostDebug("UdpDownlinkTest.SendCompleteCommand() - Server did not respond to command");
                         return false;
@@ -222,6 +223,7 @@ namespace DorteRa.UniversalAthenaClient
             {
                 PostDebug("UdpDownlinkTest.SendCompleteCommand() Exception: " + e.Message);
                 PostStatus("Send Command Error: " + e.Message);
+                return false;
             }
 
             return true;

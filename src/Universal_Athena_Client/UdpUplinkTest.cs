@@ -120,7 +120,7 @@ namespace DorteRa.UniversalAthenaClient
 
                     WaitForAck();
 
-                    if (count >= 20)
+                    if (!mAcked && count >= 20)
                     {
                         PostDebug("UdpUplinkTest2.SendStartCommand() - Server did not respond to command");
                         return false;
@@ -135,6 +135,7 @@ namespace DorteRa.UniversalAthenaClient
             {
                 PostDebug("UdpUplinkTest2.SendStartCommand() Exception: " + e.Message);
                 PostStatus("Send Command Error: " + e.Message);
+                return false;
             }
 
             return true;
@@ -167,7 +168,7 @@ namespace DorteRa.UniversalAthenaClient
 
                     WaitForAck();
 
-                    if (count >= 20)
+                    if (!mAcked && count >= 20)
                     {
                         PostDebug("UdpUplinkTest2.SendCompleteCommand() - Server did not respond to command");
                         return false;
@@ -185,6 +186,7 @@ namespace DorteRa.UniversalAthenaClient
             {
                 PostDebug("UdpUplinkTest2.SendCompleteCommand() Exception: " + e.Message);
                 PostStatus("Send Command Error: " + e.Message);
+                return false;
             }
 
             return true;

@@ -28,6 +28,12 @@ namespace DorteRa.UniversalAthenaClient.Tests
                 mServer.WaitFor(@"CLIENT_VERSION \(9\) = UWP 1.0.100$");
                 TestSupport.WaitFor(() => client.Connection.Contains("Connected"), "Connected");
                 Assert.Equal("Running", client.State.Last());
+                // A second Start, as Connect clicked again, releases the running attach before it attaches anew.
+                mServer.Lines.Clear();
+                client.Athena.Start();
+                mServer.WaitFor(@"<- Release key \d+");
+                mServer.WaitFor(@"<- Attach key \d+");
+                mServer.Lines.Clear();
             }
             mServer.WaitFor(@"<- Release key \d+");
         }
@@ -41,6 +47,8 @@ namespace DorteRa.UniversalAthenaClient.Tests
                 server.Send(AthenaCmdType.Ack, server.Receive(AthenaCmdType.Attach).Key);
                 TestSupport.WaitFor(() => client.Connection.Contains("Connected"), "Connected");
                 client.Dispose();
+                // Stop returns once both its tasks have ended, the attach loop's too.
+                Assert.Contains("ActionManager2.ConnectProcessTask() - FINISHED", client.Trace);
                 for (int i = 0; i < 4; i++)
                     server.Receive(AthenaCmdType.Release);
             }
@@ -77,8 +85,13 @@ namespace DorteRa.UniversalAthenaClient.Tests
                 server.Send(AthenaCmdType.Ping, 500);
                 Assert.Equal(500, server.Receive(AthenaCmdType.Ack).Key);
 
+                // A throughput test with no content can't start, and is refused as such.
+                server.Send(AthenaCmdType.ThroughputTest, 502);
+                Assert.Equal(502, server.Receive(AthenaCmdType.TestFailedToStart).Key);
+
                 server.SendRaw(Encoding.ASCII.GetBytes("not a command at all"));
                 client.WaitForStatus("Recieved an invalid command");
+                Assert.Contains("ActionManager2.ProcessCommands() - Recieved an invalid command", client.Debug);
                 server.Send(AthenaCmdType.Ping, 501, version: 2);
                 client.WaitForStatus("Athena Client is out of date, please upgrade to the latest version");
 
@@ -142,6 +155,7 @@ namespace DorteRa.UniversalAthenaClient.Tests
             var tooShort = new CmdParser(Command("Athena", 1, 1, 5, new byte[0])[..13]);
             Assert.False(tooShort.IsValid);
             Assert.Equal(0, tooShort.CommandVersion);
+            Assert.False(new CmdParser(Command("Athena", 1, 1, 5, new byte[] { 1, 2, 3, 4 })[..16]).IsValid);
 
             var foreign = new CmdParser(Command("Hermes", 1, 1, 5, new byte[0]));
             Assert.False(foreign.IsValid);

@@ -151,6 +151,10 @@ namespace DorteRa.UniversalAthenaClient.Tests
             Assert.False(File.Exists(Path.Combine(folder.FullName, "old1.txt")));
             Assert.True(File.Exists(Path.Combine(folder.FullName, "old9.txt")));
             Assert.Equal(10, folder.GetFiles().Length);
+
+            // Connect again closes the log it had open: one is open, not two.
+            WindowlessHost.Input("ConnectButton");
+            Assert.Single(new DirectoryInfo("/proc/self/fd").GetFiles(), fd => fd.LinkTarget?.Contains("AthenaLog_") == true);
             WindowlessHost.Input("DisconnectButton");
         }
 

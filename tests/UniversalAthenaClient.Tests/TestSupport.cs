@@ -36,7 +36,7 @@ namespace DorteRa.UniversalAthenaClient.Tests
     sealed class Client : IDisposable
     {
         public readonly AthenaClient2 Athena = new AthenaClient2();
-        public readonly ConcurrentQueue<string> Status = new(), Connection = new(), State = new();
+        public readonly ConcurrentQueue<string> Status = new(), Connection = new(), State = new(), Debug = new(), Trace = new();
 
         public Client(int port)
         {
@@ -48,6 +48,8 @@ namespace DorteRa.UniversalAthenaClient.Tests
             Athena.StatusUpdate += (sender, message) => Status.Enqueue(message);
             Athena.ConnectionUpdate += (sender, message) => Connection.Enqueue(message);
             Athena.AthenaUpdate += (sender, message) => State.Enqueue(message);
+            Athena.DebugUpdate += (sender, message) => Debug.Enqueue(message);
+            Athena.TraceUpdate += (sender, message) => Trace.Enqueue(message);
             Athena.Start();
         }
 
@@ -115,7 +117,9 @@ namespace DorteRa.UniversalAthenaClient.Tests
         public (short Version, AthenaCmdType Command, short Key, byte[] Content) Receive()
         {
             var data = new byte[2048];
-            int count = mSocket.ReceiveFrom(data, ref mClient);
+            int count;
+            do count = mSocket.ReceiveFrom(data, ref mClient);
+            while (data[0] == 'S' || data[0] == 'T' || data[0] == 'E'); // an uplink's START, TRAFFIC and END packets
             Assert.Equal("Athena", Encoding.ASCII.GetString(data, 0, 6));
             return (BitConverter.ToInt16(data, 6), (AthenaCmdType)BitConverter.ToInt16(data, 8), BitConverter.ToInt16(data, 10), data[14..count]);
         }

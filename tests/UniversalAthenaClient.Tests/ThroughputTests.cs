@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text;
 using Windows.Networking;
 using Xunit;
 
@@ -78,18 +79,92 @@ namespace DorteRa.UniversalAthenaClient.Tests
             Assert.InRange(share, 30, 70);
         }
 
+        // A bi-directional fixed-rate UDP test of the test's own server ports.
+        static ThroughputTest BiDirectional(int seconds, int downlinkPort, int uplinkPort)
+        {
+            var content = new MemoryStream();
+            var writer = new BinaryWriter(content);
+            foreach (int value in new[] { 7, downlinkPort, uplinkPort, 0, 2, seconds, 0, 0, 100, 100, 1, 1, 10, 10, 1024, 1024 })
+                writer.Write((short)value);
+            var test = ThroughputTest.Read(content.ToArray());
+            test.HostName = new HostName("127.0.0.1");
+            return test;
+        }
+
+        static void AckOnTry(TestSocket server, AthenaCmdType command, int tries)
+        {
+            short key = 0;
+            for (int i = 0; i < tries; i++)
+                key = server.Receive(command).Key;
+            server.Send(AthenaCmdType.Ack, key);
+        }
+
+        [Fact]
+        public async Task AnAckOnTheLastTryStillCounts()
+        {
+            using (var downlink = new TestSocket())
+            using (var uplink = new TestSocket())
+            {
+                var test = BiDirectional(1, downlink.Port, uplink.Port);
+                var status = new ConcurrentQueue<string>();
+                var debug = new ConcurrentQueue<string>();
+                test.Status += status.Enqueue;
+                test.Debug += debug.Enqueue;
+
+                Assert.True(test.Start());
+                var downlinkServer = Task.Run(() =>
+                {
+                    AckOnTry(downlink, AthenaCmdType.Started, 10);
+                    downlink.SendRaw(Encoding.ASCII.GetBytes("END"));
+                    AckOnTry(downlink, AthenaCmdType.Complete, 10);
+                });
+                AckOnTry(uplink, AthenaCmdType.Started, 20);
+                AckOnTry(uplink, AthenaCmdType.Complete, 20);
+                await downlinkServer;
+                TestSupport.WaitFor(() => status.Contains("UDP Bi-Directional Test Finished"), "the test to finish", 5);
+                Assert.Contains("UdpDownlinkTest.Test() - Server has acknowledged test complete", debug);
+                Assert.Contains("UdpUplinkTest2.Test() - Server has acknowledged test complete", debug);
+            }
+        }
+
+        [Fact]
+        public void ARefusedCommandIsNoSuccess()
+        {
+            // Closed test ports refuse the start: neither direction runs.
+            int closed;
+            using (var unused = new TestSocket())
+                closed = unused.Port;
+            var refused = BiDirectional(1, closed, closed);
+            var status = new ConcurrentQueue<string>();
+            refused.Status += status.Enqueue;
+            Assert.True(refused.Start());
+            TestSupport.WaitFor(() => status.Contains("UDP Bi-Directional Test Finished"), "the refused test to end", 5);
+            Assert.Contains("UDP Uplink Test Failed To Start", status);
+            Assert.Contains("UDP Downlink Test Failed To Start", status);
+
+            // Ports closed once the test has started refuse its Complete commands.
+            var debug = new ConcurrentQueue<string>();
+            using (var downlink = new TestSocket())
+            using (var uplink = new TestSocket())
+            {
+                var test = BiDirectional(1, downlink.Port, uplink.Port);
+                test.Debug += debug.Enqueue;
+                Assert.True(test.Start());
+                AckOnTry(downlink, AthenaCmdType.Started, 1);
+                downlink.SendRaw(Encoding.ASCII.GetBytes("END"));
+                AckOnTry(uplink, AthenaCmdType.Started, 1);
+            }
+            TestSupport.WaitFor(() => debug.Count(m => m.EndsWith("Server failed to acknowledged test complete")) == 2, "both Complete commands to fail", 20);
+            Assert.DoesNotContain(debug, m => m.EndsWith("Server has acknowledged test complete"));
+        }
+
         [Fact]
         public void AbortStopsBothDirectionsOfARunningTest()
         {
             using (var downlink = new TestSocket())
             using (var uplink = new TestSocket())
             {
-                var content = new MemoryStream();
-                var writer = new BinaryWriter(content);
-                foreach (int value in new[] { 7, downlink.Port, uplink.Port, 0, 2, 30, 0, 0, 100, 100, 1, 1, 10, 10, 1024, 1024 })
-                    writer.Write((short)value);
-                var test = ThroughputTest.Read(content.ToArray());
-                test.HostName = new HostName("127.0.0.1");
+                var test = BiDirectional(30, downlink.Port, uplink.Port);
                 var status = new ConcurrentQueue<string>();
                 bool complete = false;
                 test.Status += status.Enqueue;

@@ -37,6 +37,7 @@ namespace DorteRa.UniversalAthenaClient.Views
 
         private void ConnectButton_Click(Object sender, RoutedEventArgs e)
         {
+            CloseDebug();
             InitializeDebug();
             mAthenaClient.Start();
         }
