@@ -189,6 +189,7 @@ namespace DorteRa.UniversalAthenaClient
                                 PostConnectionStatus("Failed to Connected");
                         } while (!mAcked && index < 4);
                     }
+                    // wait ten seconds, cut short by Stop
                     for (int wait = 0; wait < 25 && !mShutDownConnectTask; wait++)
                         Task.Delay(400).Wait();
                 }
